@@ -1,0 +1,3 @@
+namespace TgTranslateDemo;
+
+internal enum ChatPlatform { Telegram, Messenger, WhatsApp }

@@ -1,0 +1,97 @@
+using System;
+using System.IO;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace TgTranslateDemo
+{
+    /// <summary>
+    /// Unsupported is a shared instance with no text; a null Text alone does not mark a result as
+    /// unsupported.
+    /// </summary>
+    public sealed record TranslationResult(string? Text, bool IsSupported)
+    {
+        public static TranslationResult Unsupported { get; } = new(null, false);
+    }
+    /// <summary>
+    /// Defaults here are also what System.Text.Json fills in for properties missing from an older
+    /// saved file.
+    /// </summary>
+    public sealed record TranslationApiSettings(
+        string BaseUrl,
+        string ApiKey,
+        string Model,
+        bool EnableHistoryTranslation = false,
+        bool EnableOutgoingTranslation = false,
+        string IncomingTargetLanguage = "Chinese",
+        string OutgoingSourceLanguage = "auto-detected",
+        string OutgoingTargetLanguage = "English",
+        bool? UseDeepL = null,
+        string VpsBaseUrl = "https://translate.example/relay-api",
+        string VpsApiToken = "",
+        string VpsAccessToken = "",
+        bool UseVps = true,
+        string UpstreamEngine = "google",
+        bool? EnableIncomingTranslation = null,
+        bool BlockChineseOutgoing = true,
+        bool ShowOutgoingOriginal = false,
+        string? IgnoredSenderNames = "");
+
+    public sealed class TranslationApiSettingsStore
+    {
+        private readonly string _settingsPath;
+
+        public TranslationApiSettingsStore(string? settingsPath = null)
+        {
+            _settingsPath = settingsPath ?? Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "ZalsaTec",
+                "translation.bin");
+        }
+
+        public TranslationApiSettings? Load()
+        {
+            // A missing file, undecryptable bytes or bad JSON all yield null, so callers handle
+            // every unreadable case the same way.
+            if (!File.Exists(_settingsPath)) return null;
+            try
+            {
+                var protectedBytes = File.ReadAllBytes(_settingsPath);
+                // CurrentUser scope ties the file to this Windows account; another user or machine
+                // gets a CryptographicException and therefore null.
+                var datagram = System.Security.Cryptography.ProtectedData.Unprotect(protectedBytes, null,
+                    System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                var loaded = JsonSerializer.Deserialize<TranslationApiSettings>(datagram);
+                // Re-applies defaults after loading because a stored null or blank value overrides
+                // the constructor defaults.
+                return loaded is null ? null : loaded with
+                {
+                    VpsBaseUrl = string.IsNullOrWhiteSpace(loaded.VpsBaseUrl)
+                        ? "https://translate.example/relay-api" : loaded.VpsBaseUrl,
+                    VpsApiToken = loaded.VpsApiToken ?? string.Empty,
+                    VpsAccessToken = loaded.VpsAccessToken ?? string.Empty,
+                    UpstreamEngine = TranslationEngines.Normalize(loaded.UpstreamEngine),
+                };
+            }
+            catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException
+                                        or JsonException
+                                        or IOException
+                                        or UnauthorizedAccessException)
+            {
+                return null;
+            }
+        }
+
+        public void Save(TranslationApiSettings settings)
+        {
+            // Creates the ZalsaTec folder on first save; File.WriteAllBytes does not create
+            // missing directories.
+            Directory.CreateDirectory(Path.GetDirectoryName(_settingsPath)!);
+            var json = JsonSerializer.SerializeToUtf8Bytes(settings);
+            var protectedBytes = System.Security.Cryptography.ProtectedData.Protect(json, null,
+                System.Security.Cryptography.DataProtectionScope.CurrentUser);
+            // Overwrites the whole file in one call, replacing any previously stored settings.
+            File.WriteAllBytes(_settingsPath, protectedBytes);
+        }
+    }
+}
