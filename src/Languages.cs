@@ -6,6 +6,8 @@ namespace TgTranslateDemo;
 /// </summary>
 public static class Languages
 {
+    public const string AutoDetected = "auto-detected";
+
     public static readonly LanguageOption AutoDetect = new(
         InternalName: "auto-detected",
         DisplayName: "自动检测",
@@ -87,7 +89,7 @@ public static class Languages
     private static readonly IReadOnlyDictionary<string, LanguageOption> GoogleByInternal =
         Google.ToDictionary(x => x.InternalName, StringComparer.OrdinalIgnoreCase);
 
-    public static IReadOnlyList<LanguageOption> GetAvailableLanguages(string engine, bool includeAuto)
+    public static IReadOnlyList<LanguageOption> GetAvailableLanguages(string? engine, bool isSource)
     {
         // Any engine name other than "google" or "niutrans", including an unknown one, falls back
         // to the DeepL list.
@@ -97,7 +99,7 @@ public static class Languages
 
         // Auto detect is only added here and is never in All, so the lookups below return null for
         // it.
-        return includeAuto ? baseList.Prepend(AutoDetect).ToList() : baseList;
+        return isSource ? baseList.Prepend(AutoDetect).ToList() : baseList;
     }
 
     public static string? ToDeepLCode(string? internalName)

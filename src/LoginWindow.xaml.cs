@@ -158,3 +158,8 @@ public partial class LoginWindow : Window
         return Convert.ToHexString(hash).ToLowerInvariant();
     }
 }
+
+/// <summary>
+/// A signed-in session of the relay's account service and its character quota.
+/// </summary>
+public sealed record LoginResult(string Token, string Username, string Type, int QuotaTotal, int QuotaUsed);

@@ -464,3 +464,5 @@ internal static class NiutransLanguageCatalog
         new("frm", "中古法语", "Middle French")
     };
 }
+
+internal sealed record NiutransLanguageData(string Code, string ChineseName, string EnglishName);
