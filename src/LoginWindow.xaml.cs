@@ -68,7 +68,12 @@ public partial class LoginWindow : Window
 
     private void RegisterButton_Click(object sender, RoutedEventArgs e)
     {
-        Process.Start(new ProcessStartInfo("https://portal.example/") { UseShellExecute = true });
+        // A registration signs in at once; its result is this window's login.
+        var register = new RegisterWindow(_baseUrl) { Owner = this };
+        if (register.ShowDialog() != true) return;
+        Result = register.Result;
+        DialogResult = true;
+        Close();
     }
 
     private void SkipButton_Click(object sender, RoutedEventArgs e)

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -36,6 +38,69 @@ namespace TgTranslateDemo
         bool BlockChineseOutgoing = true,
         bool ShowOutgoingOriginal = false,
         string? IgnoredSenderNames = "");
+
+    /// <summary>
+    /// Translates through the provider that the effective settings pick: the relay when UseVps is
+    /// on, else DeepL directly when UseDeepL is on.
+    /// </summary>
+    internal sealed class TranslationService
+    {
+        private const string ServiceUninitialized = "翻译服务尚未初始化，请重新打开翻译设置。";
+        private readonly System.Net.Http.HttpMessageHandler? _deepLHandler;
+
+        public TranslationService(System.Net.Http.HttpMessageHandler? deepLHandler = null) => _deepLHandler = deepLHandler;
+
+        public static EffectiveChatTranslationSettings Effective(TranslationApiSettings account, ChatTranslationPreferences? chat)
+        {
+            var preferences = chat is { UseGlobalSettings: false } ? chat : null;
+            return new EffectiveChatTranslationSettings(
+                preferences?.UseDeepL ?? account.UseDeepL ?? false,
+                preferences?.UseVps ?? account.UseVps,
+                preferences?.EnableHistoryTranslation ?? account.EnableHistoryTranslation,
+                preferences?.EnableOutgoingTranslation ?? account.EnableOutgoingTranslation,
+                preferences?.IncomingTargetLanguage ?? account.IncomingTargetLanguage,
+                preferences?.OutgoingSourceLanguage ?? account.OutgoingSourceLanguage,
+                preferences?.OutgoingTargetLanguage ?? account.OutgoingTargetLanguage,
+                preferences?.UpstreamEngine ?? account.UpstreamEngine,
+                // As in ChatTranslationSettingsView.LoadSettings: the chat's history flag comes
+                // before the account's own incoming flag.
+                preferences?.EnableIncomingTranslation
+                    ?? preferences?.EnableHistoryTranslation
+                    ?? account.EnableIncomingTranslation
+                    ?? account.EnableHistoryTranslation,
+                preferences?.ShowOutgoingOriginal ?? account.ShowOutgoingOriginal,
+                account.BlockChineseOutgoing,
+                account.IgnoredSenderNames ?? string.Empty);
+        }
+
+        public async Task<string> TranslateTextAsync(
+            TranslationApiSettings settings,
+            EffectiveChatTranslationSettings effective,
+            VpsTranslationProvider? vps,
+            string text,
+            string sourceLanguage,
+            string targetLanguage,
+            CancellationToken cancellationToken = default)
+        {
+            if (ProviderProblem(settings, effective, vps) is { } problem) throw new InvalidOperationException(problem);
+            TranslationResult result;
+            if (effective.UseVps)
+            {
+                result = await vps!.TranslateAsync(text, sourceLanguage, targetLanguage, effective.UpstreamEngine, cancellationToken);
+            }
+            else
+            {
+                using var deepL = new DeepLTranslationProvider(settings, _deepLHandler);
+                result = await deepL.TranslateAsync(text, sourceLanguage, targetLanguage, cancellationToken);
+            }
+            return result.Text ?? throw new InvalidOperationException("翻译服务返回了空译文。");
+        }
+
+        private static string? ProviderProblem(TranslationApiSettings settings, EffectiveChatTranslationSettings effective, VpsTranslationProvider? vps)
+            => effective.UseVps ? (vps is null ? ServiceUninitialized : null)
+             : effective.UseDeepL ? (string.IsNullOrWhiteSpace(settings.ApiKey) ? "请先填写并保存 DeepL 翻译配置。" : null)
+             : ServiceUninitialized;
+    }
 
     public sealed class TranslationApiSettingsStore
     {
