@@ -4,7 +4,7 @@ namespace TgTranslateDemo;
 /// Per-tab state for one hosted account. Identity, profile folder, WebView and tab are fixed at
 /// construction; the remaining state is mutable and set by callers.
 /// </summary>
-internal sealed class AccountTabContext
+internal sealed class AccountTabContext : ITranslationAccount
 {
     public AccountTabContext(string accountId, string displayName, ChatPlatform platform, int number, string profileDataFolder, Microsoft.Web.WebView2.Wpf.WebView2 webView, System.Windows.Controls.TabItem tab)
     {

@@ -14,6 +14,12 @@ public partial class MainWindow : Window
     private static readonly string ProfilesRoot = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZalsaTec", "Profiles");
     private static readonly TranslationApiSettings DefaultSettings = new("https://api-free.deepl.com", string.Empty, string.Empty);
+    private static readonly JsonSerializerOptions PageJson = new(JsonSerializerDefaults.Web);
+    private static readonly Lazy<string> PageScript = new(() =>
+    {
+        using var stream = typeof(MainWindow).Assembly.GetManifestResourceStream("ChatTranslation.js")!;
+        return new StreamReader(stream).ReadToEnd();
+    });
 
     private readonly List<AccountTabContext> _accounts = [];
     private readonly TranslationApiSettingsStore _appSettingsStore = new();
@@ -252,6 +258,8 @@ public partial class MainWindow : Window
                 }
             };
             core.NavigationStarting += (_, _) => account.NavigationGeneration++;
+            core.WebMessageReceived += (_, e) => OnPageMessage(account, e.WebMessageAsJson);
+            await core.AddScriptToExecuteOnDocumentCreatedAsync(PageScript.Value);
             core.NavigationCompleted += (_, e) => ShowStatus(e.IsSuccess
                 ? $"{account.DisplayName} Web 已加载"
                 : $"{account.DisplayName} Web 加载失败，请检查网络后重试", account);
@@ -272,6 +280,48 @@ public partial class MainWindow : Window
         {
             account.Initializing = false;
         }
+    }
+
+    private async void OnPageMessage(AccountTabContext account, string json)
+    {
+        TranslationRequest? message;
+        try
+        {
+            message = JsonSerializer.Deserialize<TranslationRequest>(json, PageJson);
+        }
+        catch (JsonException)
+        {
+            return;
+        }
+        if (message?.Type == "chat")
+        {
+            account.ActiveChatId = string.IsNullOrWhiteSpace(message.ChatId) ? null : message.ChatId;
+            PostConfig(account);
+        }
+        else if (message?.Type == "translate")
+        {
+            var text = await _translation.TranslateAsync(account, message, status => ShowStatus(status, account));
+            if (!account.Removed)
+                account.Core?.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "result", requestId = message.RequestId, text }));
+        }
+    }
+
+    /// <summary>
+    /// Tells the page which translations are on for its open chat, so it asks only for those.
+    /// </summary>
+    private void PostConfig(AccountTabContext account)
+    {
+        if (account.Core is null || account.ActiveChatId is not { } chatId) return;
+        var effective = TranslationService.Effective(account.TranslationSettings, account.ChatPreferences.Load(chatId));
+        account.Core.PostWebMessageAsJson(JsonSerializer.Serialize(new
+        {
+            type = "config",
+            chatId,
+            history = effective.EnableHistoryTranslation,
+            incoming = effective.EnableIncomingTranslation,
+            outgoing = effective.EnableOutgoingTranslation,
+            blockChinese = effective.BlockChineseOutgoing
+        }));
     }
 
     private void CloseAccount(AccountTabContext account)
@@ -357,6 +407,7 @@ public partial class MainWindow : Window
         account.VpsTranslator?.Dispose();
         account.VpsTranslator = CreateVpsTranslator(settings);
         if (account.Tab.IsSelected) BlockChineseCheckBox.IsChecked = settings.BlockChineseOutgoing;
+        PostConfig(account);
         return true;
     }
 
@@ -392,6 +443,7 @@ public partial class MainWindow : Window
         try
         {
             account.ChatPreferences.Save(chatId, _chatSettingsView.ReadSettings());
+            PostConfig(account);
             _settingsWindow?.Close();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
