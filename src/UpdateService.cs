@@ -126,7 +126,7 @@ namespace TgTranslateDemo
             // can escape the cache folder.
             if (string.IsNullOrEmpty(fileName) || !fileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
                 || fileName.Any(ch => !(char.IsLetterOrDigit(ch) || ch is '.' or '-' or '_')))
-                fileName = "BelriMex-Setup-" + info.version + ".exe";
+                fileName = "ZalsaTec-Setup-" + info.version + ".exe";
             var dest = Path.Combine(dir, fileName);
 
             try
@@ -198,7 +198,7 @@ chcp 65001 >nul
 setlocal EnableExtensions EnableDelayedExpansion
 set ""APP_PID=__APP_PID__""
 set ""WAIT_COUNT=0""
-set ""LOGFILE=%LOCALAPPDATA%\TranlicoDesk\Updates\update-__TARGET_VERSION__-__LOG_ID__.log""
+set ""LOGFILE=%LOCALAPPDATA%\ZalsaTec\Updates\update-__TARGET_VERSION__-__LOG_ID__.log""
 
 :wait_for_exit
 tasklist /FI ""PID eq %APP_PID%"" /NH | findstr /I /C:""ZalsaTec.exe"" >nul || goto install
@@ -227,8 +227,8 @@ set ""INSTALLED_VERSION=""
 for /f ""tokens=2*"" %%a in ('reg query ""__UNINSTALL_KEY__"" /v InstallLocation 2^>nul ^| findstr /i InstallLocation') do set ""INSTDIR=%%b""
 for /f ""tokens=2*"" %%a in ('reg query ""__UNINSTALL_KEY__"" /v DisplayVersion 2^>nul ^| findstr /i DisplayVersion') do set ""INSTALLED_VERSION=%%b""
 if not ""!INSTALLED_VERSION!""==""__TARGET_VERSION__"" goto verify_failed
-if defined INSTDIR if exist ""!INSTDIR!\TranlicoDesk.exe"" (
-    start """" ""!INSTDIR!\TranlicoDesk.exe""
+if defined INSTDIR if exist ""!INSTDIR!\ZalsaTec.exe"" (
+    start """" ""!INSTDIR!\ZalsaTec.exe""
     goto succeeded
 )
 if exist ""__APP_EXE__"" (
@@ -256,7 +256,7 @@ goto failed
 echo !FAILURE_REASON!
 echo 安装包保留在：__INSTALLER__
 echo 日志位置：%LOGFILE%
-powershell.exe -NoProfile -Command ""Add-Type -AssemblyName PresentationFramework; [System.Windows.MessageBox]::Show('更新未完成，请查看日志并重试。','BelriMex 更新') | Out-Null""
+powershell.exe -NoProfile -Command ""Add-Type -AssemblyName PresentationFramework; [System.Windows.MessageBox]::Show('更新未完成，请查看日志并重试。','ZalsaTec 更新') | Out-Null""
 if exist ""%LOGFILE%"" start """" notepad.exe ""%LOGFILE%""
 del /q ""%~f0""
 exit /b 1";

@@ -70,7 +70,10 @@ public class UpdateServiceTests
             Assert.StartsWith("@echo off\r\n", content);
             Assert.Contains($"set \"APP_PID={Environment.ProcessId}\"", content);
             Assert.Contains("\"C:\\cache\\setup.exe\" /VERYSILENT", content);
-            Assert.Contains("ZalsaTec.exe", content);
+            // The installer logs into the folder the program keeps its downloads in, and the
+            // installed copy is restarted by the program's own file name.
+            Assert.Contains(@"LOGFILE=%LOCALAPPDATA%\ZalsaTec\Updates\update-9.1.0-", content);
+            Assert.Contains(@"start """" ""!INSTDIR!\ZalsaTec.exe""", content);
             Assert.DoesNotContain("__", content);
         }
         finally
