@@ -61,12 +61,14 @@
         : location.hostname.endsWith('messenger.com') ? platforms.messenger : null;
     if (!page) return;
 
-    const state = { chat: undefined, config: null, baseline: false, lastKey: null, seen: new Set(), busy: new Set(), done: new Map(), pending: new Map(), draft: false, bypass: false, next: 0 };
+    const state = { chat: undefined, config: null, baseline: false, known: new Set(), seen: new Set(), busy: new Set(), done: new Map(), pending: new Map(), draft: false, bypass: false, next: 0 };
     const post = message => window.chrome.webview.postMessage(message);
 
     const textOf = element => {
         const copy = element.cloneNode(true);
         copy.querySelectorAll('.time, .MessageMeta, .zt-translation').forEach(meta => meta.remove());
+        // A detached copy has no layout, so its innerText keeps no line break of a <br>.
+        copy.querySelectorAll('br').forEach(lineBreak => lineBreak.replaceWith('\n'));
         return copy.innerText.trim();
     };
 
@@ -93,7 +95,7 @@
             state.chat = chat;
             state.config = null;
             state.baseline = false;
-            state.lastKey = null;
+            state.known.clear();
             state.seen.clear();
             post({ type: 'chat', chatId: chat });
             return;
@@ -107,7 +109,8 @@
             const key = text && page.key(element, text, counts);
             if (key) entries.push({ element, textElement, text, key, id: chat + '\u0000' + key });
         }
-        const lastIndex = entries.findIndex(entry => entry.key === state.lastKey);
+        // The last message the previous scan saw; one re-keyed or removed since does not hide it.
+        const lastIndex = entries.findLastIndex(entry => state.known.has(entry.key));
         entries.forEach((entry, index) => {
             if (state.done.has(entry.id)) {
                 if (!entry.textElement.nextElementSibling?.classList.contains('zt-translation')) show(entry.textElement, state.done.get(entry.id));
@@ -116,7 +119,7 @@
             if (state.seen.has(entry.id) || state.busy.has(entry.id)) return;
             state.seen.add(entry.id);
             // What is there when the chat opens, or loads above it later, is history; what arrives
-            // below the last known message is new, and only received ones are translated.
+            // below the last message the previous scan saw is new, and only received ones are translated.
             const arrived = state.baseline && lastIndex >= 0 && index > lastIndex;
             const kind = !arrived ? 'history' : page.incoming(entry.element) ? 'incoming' : null;
             if (!kind || !state.config[kind]) return;
@@ -124,7 +127,7 @@
             request({ kind, chatId: chat, messageKey: entry.key, text: entry.text, sender: page.sender(entry.element) || '' },
                 { kind, id: entry.id, textElement: entry.textElement });
         });
-        if (entries.length) state.lastKey = entries[entries.length - 1].key;
+        state.known = new Set(entries.map(entry => entry.key));
         state.baseline = true;
     };
 
@@ -160,7 +163,6 @@
         if (state.draft || !text) return;
         state.draft = true;
         request({ kind: 'outgoing', chatId: state.chat, text }, { kind: 'outgoing', chatId: state.chat, text });
-        setText(box, '');
     }, true);
 
     window.chrome.webview.addEventListener('message', ({ data }) => {
@@ -177,11 +179,9 @@
         if (job.kind === 'outgoing') {
             state.draft = false;
             const box = page.compose();
-            if (!box || state.chat !== job.chatId) return;
-            if (typeof data.text !== 'string') {
-                setText(box, job.text);
-                return;
-            }
+            // The draft stays in the box while it is translated: the translation replaces it only
+            // while the page still shows the draft's chat and the box still holds the draft.
+            if (typeof data.text !== 'string' || !box || page.chatId() !== job.chatId || box.innerText.trim() !== job.text) return;
             setText(box, data.text);
             send(box);
             return;
@@ -194,9 +194,9 @@
 
     const start = () => {
         let timer = 0;
+        // The first change after a scan schedules the next one, so a page that keeps changing is still scanned.
         new MutationObserver(() => {
-            clearTimeout(timer);
-            timer = setTimeout(scan, 400);
+            if (!timer) timer = setTimeout(() => { timer = 0; scan(); }, 400);
         }).observe(document.body, { childList: true, subtree: true, characterData: true });
         scan();
     };
