@@ -61,7 +61,7 @@
         : location.hostname.endsWith('messenger.com') ? platforms.messenger : null;
     if (!page) return;
 
-    const state = { chat: undefined, config: null, baseline: false, known: new Set(), seen: new Set(), busy: new Set(), done: new Map(), pending: new Map(), draft: false, bypass: false, next: 0 };
+    const state = { chat: undefined, config: null, known: new Set(), seen: new Set(), busy: new Set(), done: new Map(), pending: new Map(), draft: false, bypass: false, next: 0 };
     const post = message => window.chrome.webview.postMessage(message);
 
     const textOf = element => {
@@ -94,7 +94,6 @@
         if (chat !== state.chat) {
             state.chat = chat;
             state.config = null;
-            state.baseline = false;
             state.known.clear();
             state.seen.clear();
             post({ type: 'chat', chatId: chat });
@@ -120,7 +119,7 @@
             state.seen.add(entry.id);
             // What is there when the chat opens, or loads above it later, is history; what arrives
             // below the last message the previous scan saw is new, and only received ones are translated.
-            const arrived = state.baseline && lastIndex >= 0 && index > lastIndex;
+            const arrived = lastIndex >= 0 && index > lastIndex;
             const kind = !arrived ? 'history' : page.incoming(entry.element) ? 'incoming' : null;
             if (!kind || !state.config[kind]) return;
             state.busy.add(entry.id);
@@ -128,7 +127,6 @@
                 { kind, id: entry.id, textElement: entry.textElement });
         });
         state.known = new Set(entries.map(entry => entry.key));
-        state.baseline = true;
     };
 
     const setText = (box, text) => {
