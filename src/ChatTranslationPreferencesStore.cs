@@ -55,7 +55,7 @@ internal sealed class ChatTranslationPreferencesStore
 
         lock (_gate)
         {
-            var entries = ReadEntries();
+            var entries = ReadEntries(throwOnReadFailure: true);
             var key = GetKey(chatId);
             // Choosing global settings deletes the entry instead of storing it, so the file only
             // ever holds real overrides.
@@ -94,7 +94,7 @@ internal sealed class ChatTranslationPreferencesStore
 
     private Dictionary<
         string,
-        ChatTranslationPreferences> ReadEntries()
+        ChatTranslationPreferences> ReadEntries(bool throwOnReadFailure = false)
     {
         if (!File.Exists(_path))
             return new(StringComparer.Ordinal);
@@ -116,12 +116,11 @@ internal sealed class ChatTranslationPreferencesStore
                         StringComparer.Ordinal);
         }
         catch (Exception exception) when (
-            exception is IOException
-            or UnauthorizedAccessException
-            or JsonException)
+            exception is JsonException
+            || (!throwOnReadFailure && exception is IOException or UnauthorizedAccessException))
         {
-            // Read or parse failures also yield an empty map; Save then overwrites the unreadable
-            // file and earlier overrides are lost.
+            // Parse failures, and read failures for Load, yield an empty map. Save lets a read
+            // failure through, so a locked file is not overwritten and other chats' overrides stay.
             return new(StringComparer.Ordinal);
         }
     }

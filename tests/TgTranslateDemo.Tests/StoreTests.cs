@@ -27,6 +27,10 @@ public class StoreTests
         Assert.Equal(preferences, new ChatTranslationPreferencesStore(folder.Path, ChatPlatform.Messenger, "a1").Load("chat"));
         Assert.Null(new ChatTranslationPreferencesStore(folder.Path, ChatPlatform.Messenger, "a2").Load("chat"));
 
+        using (File.Open(Path.Combine(folder.Path, "chat-translation-preferences.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Throws<IOException>(() => store.Save("other", preferences));
+        Assert.Equal(preferences, store.Load("chat"));
+
         store.Save("chat", new ChatTranslationPreferences());
         Assert.Null(store.Load("chat"));
     }
