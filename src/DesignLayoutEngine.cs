@@ -211,14 +211,14 @@ public static class DesignLayoutEngine
         if (item.FontSize is { } fontSize)
         {
             if (element is Control control) control.FontSize = fontSize;
-            else if (element is TextBlock) ((TextBlock)element).FontSize = fontSize;
+            else if (element is TextBlock textBlock) textBlock.FontSize = fontSize;
             else TextElement.SetFontSize(element, fontSize);
         }
         if (item.FontFamily is { } fontFamily)
         {
             var family = new FontFamily(fontFamily);
             if (element is Control control) control.FontFamily = family;
-            else if (element is TextBlock) ((TextBlock)element).FontFamily = family;
+            else if (element is TextBlock textBlock) textBlock.FontFamily = family;
             else TextElement.SetFontFamily(element, family);
         }
     }

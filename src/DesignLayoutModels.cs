@@ -46,7 +46,7 @@ public sealed class DesignElementOverride
         var clone = (DesignElementOverride)MemberwiseClone();
         // Makes a new list so edits to the clone's list leave the source's list unchanged; the
         // entries are records.
-        clone.Items = Items?.Select(item => item).ToList();
+        clone.Items = Items?.ToList();
         return clone;
     }
 

@@ -122,8 +122,7 @@ public partial class LoginWindow : Window
     private async Task<LoginResult?> TryLoginAsync(string username, string password)
     {
         var fingerprint = GetMachineFingerprint();
-        var result = await TryLoginAsync(_baseUrl, username, password, fingerprint);
-        return result;
+        return await TryLoginAsync(_baseUrl, username, password, fingerprint);
     }
 
     public static async Task<LoginResult?> VerifyTokenAsync(string baseUrl, string token, string fingerprint)

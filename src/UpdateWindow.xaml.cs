@@ -18,7 +18,7 @@ public partial class UpdateWindow : Window
         _info = info;
         _forced = forced;
         VersionText.Text = UiLocalization.Format("Update_CurrentAndNew", UpdateService.CurrentVersion, info.version ?? string.Empty);
-        NotesText.Text = string.IsNullOrWhiteSpace(info.notes) ? UiLocalization.Get("Update_DefaultNotes") : info.notes!;
+        NotesText.Text = string.IsNullOrWhiteSpace(info.notes) ? UiLocalization.Get("Update_DefaultNotes") : info.notes;
         if (_forced)
         {
             LaterBtn.Visibility = Visibility.Collapsed;

@@ -134,14 +134,13 @@ public sealed class VpsTranslationProvider : IAsyncTranslationProvider, IDisposa
     private static async Task<HttpRequestException> CreateRequestErrorAsync(
         HttpResponseMessage response, CancellationToken ct)
     {
-        JsonElement errorElement = default;
         string? error = null;
         try
         {
             var stream = await response.Content.ReadAsStreamAsync(ct);
             using var document = await JsonDocument.ParseAsync(stream, cancellationToken: ct);
             if (document.RootElement.ValueKind == JsonValueKind.Object
-                && document.RootElement.TryGetProperty("error", out errorElement)
+                && document.RootElement.TryGetProperty("error", out var errorElement)
                 && errorElement.ValueKind == JsonValueKind.String)
             {
                 error = errorElement.GetString();
