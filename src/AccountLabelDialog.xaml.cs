@@ -18,7 +18,7 @@ public partial class AccountLabelDialog : Window
         AccountLabelText.Text = suggestedLabel;
         AccountLabelText.SelectAll();
         AccountLabelText.Focus();
-        DesignLayoutEngine.Apply(this, App.Design.Elements, "AccountLabelDialog", null);
+        DesignLayoutEngine.Apply(this, App.Design.Elements, nameof(AccountLabelDialog));
     }
 
     private void ConfirmButton_Click(object sender, RoutedEventArgs e)

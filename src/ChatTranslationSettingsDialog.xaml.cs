@@ -32,7 +32,7 @@ internal sealed record EffectiveChatTranslationSettings(
     string IncomingTargetLanguage,
     string OutgoingSourceLanguage,
     string OutgoingTargetLanguage,
-    string UpstreamEngine = "niutrans",
+    string UpstreamEngine = TranslationEngines.Niutrans,
     bool EnableIncomingTranslation = false,
     bool ShowOutgoingOriginal = false,
     bool BlockChineseOutgoing = true,

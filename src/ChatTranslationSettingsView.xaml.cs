@@ -18,13 +18,13 @@ public partial class ChatTranslationSettingsView : UserControl
         {
             Content = UiLocalization.Get(
                 "Engine_Google"),
-            Tag = "Google"
+            Tag = TranslationEngines.GoogleMode
         });
         TranslationMode.Items.Add(new ComboBoxItem
         {
             Content = UiLocalization.Get(
                 "Engine_DeepL"),
-            Tag = "DeepL"
+            Tag = TranslationEngines.DeepLMode
         });
         TranslationMode.SelectedIndex = 0;
         TranslationMode.SelectionChanged +=
@@ -35,7 +35,7 @@ public partial class ChatTranslationSettingsView : UserControl
         _loading = false;
         UpdateLanguages();
         UpdateControlsEnabled();
-        DesignLayoutEngine.Apply(this, App.Design.Elements, "ChatTranslationSettingsView", null);
+        DesignLayoutEngine.Apply(this, App.Design.Elements, nameof(ChatTranslationSettingsView));
     }
 
     internal void RefreshUiText()

@@ -52,7 +52,7 @@ public static class DesignLayoutEngine
                 SetDesignId(created, item.Id);
                 if (root is Grid grid)
                 {
-                    if (scope == "MainWindow")
+                    if (scope == DesignLayoutScopes.MainWindow)
                     {
                         // In the main window, an added element spans every row and column of the
                         // root grid. Together with its Left/Top alignment, this lets the X/Y

@@ -17,7 +17,7 @@ public sealed record DesignItemEntry(
 /// </summary>
 public sealed class DesignElementOverride
 {
-    public string Scope { get; set; } = "MainWindow";
+    public string Scope { get; set; } = DesignLayoutScopes.MainWindow;
     public string Id { get; set; } = string.Empty;
     public string Operation { get; set; } = "Modify";
     public string ElementType { get; set; } = "TextBlock";

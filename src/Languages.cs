@@ -9,7 +9,7 @@ public static class Languages
     public const string AutoDetected = "auto-detected";
 
     public static readonly LanguageOption AutoDetect = new(
-        InternalName: "auto-detected",
+        InternalName: AutoDetected,
         DisplayName: "自动检测",
         DeepLCode: null,
         NiutransCode: null,
@@ -93,8 +93,8 @@ public static class Languages
     {
         // Any engine name other than "google" or "niutrans", including an unknown one, falls back
         // to the DeepL list.
-        IReadOnlyList<LanguageOption> baseList = string.Equals(engine, "google", StringComparison.OrdinalIgnoreCase) ? Google
-                                               : string.Equals(engine, "niutrans", StringComparison.OrdinalIgnoreCase) ? Niutrans
+        IReadOnlyList<LanguageOption> baseList = string.Equals(engine, TranslationEngines.Google, StringComparison.OrdinalIgnoreCase) ? Google
+                                               : string.Equals(engine, TranslationEngines.Niutrans, StringComparison.OrdinalIgnoreCase) ? Niutrans
                                                : DeepLSupported;
 
         // Auto detect is only added here and is never in All, so the lookups below return null for

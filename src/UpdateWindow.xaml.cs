@@ -24,7 +24,7 @@ public partial class UpdateWindow : Window
             LaterBtn.Visibility = Visibility.Collapsed;
             VersionText.Text += UiLocalization.Get("Update_ForcedFull");
         }
-        DesignLayoutEngine.Apply(this, App.Design.Elements, "UpdateWindow", null);
+        DesignLayoutEngine.Apply(this, App.Design.Elements, nameof(UpdateWindow));
     }
 
     protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
