@@ -120,9 +120,9 @@ public partial class ChatTranslationSettingsView : UserControl
                 null);
         }
 
-        var target = GetSelectedTag(IncomingTargetLanguage);
-        var source = GetSelectedTag(OutgoingSourceLanguage);
-        var outgoingTarget = GetSelectedTag(
+        var target = GetSelectedLanguage(IncomingTargetLanguage);
+        var source = GetSelectedLanguage(OutgoingSourceLanguage);
+        var outgoingTarget = GetSelectedLanguage(
             OutgoingTargetLanguage);
         // All three languages must be chosen; an empty selection throws with a localized message
         // before anything is built.
@@ -210,7 +210,7 @@ public partial class ChatTranslationSettingsView : UserControl
             outgoingTarget);
     }
 
-    private static string GetSelectedTag(
+    private static string GetSelectedLanguage(
         LanguageSearchBox control) =>
         control.SelectedLanguage;
 }

@@ -313,13 +313,13 @@ public static class DesignLayoutEngine
         {
             // The counter table only has keys for the types of unnamed children. ChildId looks up
             // a type only after its name and rail-tag checks fail, so every lookup finds its key.
-            var nameCounts = panel.Children.OfType<FrameworkElement>()
+            var typeIndices = panel.Children.OfType<FrameworkElement>()
                 .Where(child => string.IsNullOrEmpty(child.Name))
                 .GroupBy(child => child.GetType())
                 .ToDictionary(group => group.Key, group => 0);
             foreach (FrameworkElement child in panel.Children)
             {
-                var childId = ChildId(child, id, nameCounts);
+                var childId = ChildId(child, id, typeIndices);
                 Inspect(child, scope, childId, id, depth + 1, nodes);
             }
             return;

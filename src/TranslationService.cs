@@ -253,9 +253,9 @@ namespace TgTranslateDemo
                 var protectedBytes = File.ReadAllBytes(_settingsPath);
                 // CurrentUser scope ties the file to this Windows account; another user or machine
                 // gets a CryptographicException and therefore null.
-                var datagram = System.Security.Cryptography.ProtectedData.Unprotect(protectedBytes, null,
+                var json = System.Security.Cryptography.ProtectedData.Unprotect(protectedBytes, null,
                     System.Security.Cryptography.DataProtectionScope.CurrentUser);
-                var loaded = JsonSerializer.Deserialize<TranslationApiSettings>(datagram);
+                var loaded = JsonSerializer.Deserialize<TranslationApiSettings>(json);
                 // Re-applies defaults after loading because a stored null or blank value overrides
                 // the constructor defaults.
                 return loaded is null ? null : loaded with
