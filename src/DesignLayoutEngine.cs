@@ -337,8 +337,6 @@ public static class DesignLayoutEngine
         if (element is ContentControl { Content: FrameworkElement content }) Inspect(content, scope, id + "/Content", id, depth + 1, nodes);
     }
 
-
-
     private static string ChildId(FrameworkElement element, string parentId, Dictionary<Type, int> indices)
     {
         if (!string.IsNullOrEmpty(element.Name))

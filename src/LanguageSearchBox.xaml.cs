@@ -6,12 +6,12 @@ using System.Windows.Input;
 
 namespace TgTranslateDemo;
 
+/// <summary>
+/// Editable text box with a drop-down of matching languages; the committed choice is kept
+/// separately from what is typed.
+/// </summary>
 public partial class LanguageSearchBox : UserControl
 {
-    /// <summary>
-    /// Editable text box with a drop-down of matching languages; the committed choice is kept
-    /// separately from what is typed.
-    /// </summary>
     private IReadOnlyList<LanguageOption> _languages = Array.Empty<LanguageOption>();
     private LanguageOption? _selected;
     /// <summary>

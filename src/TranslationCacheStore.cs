@@ -173,5 +173,7 @@ internal sealed class TranslationCacheStore
             text, sourceLanguage, targetLanguage, engine
         });
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(material)));
-    }    private sealed record CacheEntry(string Key, string Translation, DateTime UpdatedUtc);
+    }
+
+    private sealed record CacheEntry(string Key, string Translation, DateTime UpdatedUtc);
 }
